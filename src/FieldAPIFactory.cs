@@ -6,15 +6,15 @@ namespace Design.SurveyService
         /// Builds a fresh Field API object per call, pointed at the configured server address, port
         /// and timeout factor.
         /// </summary>
-        public static Interop.AskiaFieldApi.AskiaFieldApi GetAskiaFieldApiLib()
+        public static Interop.SyvonixFieldApi.SyvonixFieldApi GetSyvonixFieldApiLib()
         {
-            Interop.AskiaFieldApi.AskiaFieldApi askiaAPI = new Interop.AskiaFieldApi.AskiaFieldApi();
-            askiaAPI.FieldIPAddress = Properties.Settings.Default.FieldIPAddress;
-            askiaAPI.FieldPort = Properties.Settings.Default.FieldPort;
-            askiaAPI.TimeOutFactor = Properties.Settings.Default.TimeOutFactor;
+            Interop.SyvonixFieldApi.SyvonixFieldApi syvonixAPI = new Interop.SyvonixFieldApi.SyvonixFieldApi();
+            syvonixAPI.FieldIPAddress = Properties.Settings.Default.FieldIPAddress;
+            syvonixAPI.FieldPort = Properties.Settings.Default.FieldPort;
+            syvonixAPI.TimeOutFactor = Properties.Settings.Default.TimeOutFactor;
             // The interviewing interface module is fixed here, not read from settings.
-            askiaAPI.FieldModule = "AskiaFace";
-            return askiaAPI;
+            syvonixAPI.FieldModule = "SyvonixFace";
+            return syvonixAPI;
         }
     }
 }

@@ -9,7 +9,7 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using Interop.AskiaFieldApi;
+using Interop.SyvonixFieldApi;
 using System.Collections;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -30,8 +30,8 @@ namespace Design.SurveyService
     public class SurveyService : ISurveyService, IRESTfulSurveyService
     {
         static readonly object _LockFieldAPI = new object();
-        private static volatile AskiaFieldApi _FieldAPI;
-        protected AskiaFieldApi FieldAPI
+        private static volatile SyvonixFieldApi _FieldAPI;
+        protected SyvonixFieldApi FieldAPI
         {
             get
             {
@@ -45,14 +45,14 @@ namespace Design.SurveyService
                             {
                                 // Load the CCA Field API manifest
                                 string lErrorMsg = string.Empty;
-                                var manifest = Utilities.ActivationContext.Is64BitProcess ? @"x64\AskiaFieldApi.manifest" : @"x86\AskiaFieldApi.manifest";
+                                var manifest = Utilities.ActivationContext.Is64BitProcess ? @"x64\SyvonixFieldApi.manifest" : @"x86\SyvonixFieldApi.manifest";
                                 if (lActCtx.Initialise(manifest, ref lErrorMsg))
                                     WriteToEventLog(lErrorMsg, EventLogEntryType.Error);
                                 else
                                     WriteToEventLog("Created activation context for '" + manifest + "'", EventLogEntryType.Information);
 
                                 // Get a new instance of the CCA Field API
-                                _FieldAPI = FieldAPIFactory.GetAskiaFieldApiLib();
+                                _FieldAPI = FieldAPIFactory.GetSyvonixFieldApiLib();
                             }
                         }
                     }
@@ -99,11 +99,11 @@ namespace Design.SurveyService
                 Debug.WriteLine("GetAgentList result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 {
                     XElement agentsElement = new XElement("Agents");
 
@@ -120,7 +120,7 @@ namespace Design.SurveyService
                     msgOut.XML = agentsElement.ToString();
                 }
                 else
-                    msgOut.AskiaFaultInfo = string.Format("Failed to obtain the agent list from the CCA - error code: {0}", ret);
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to obtain the agent list from the CCA - error code: {0}", ret);
 
                 return msgOut;
             }
@@ -170,11 +170,11 @@ namespace Design.SurveyService
                 Debug.WriteLine("LogIn result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
-                if (error != eAskiaFieldAPIErrors.eERR_INVALID_PASSWORD)
-                    if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error != eSyvonixFieldAPIErrors.eERR_INVALID_PASSWORD)
+                    if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                     {
                         if (token != null)
                         { 
@@ -182,14 +182,14 @@ namespace Design.SurveyService
                         }
                         else
                         {
-                            msgOut.eAskiaFieldAPIError = eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                            msgOut.AskiaFaultInfo = "Received a null user identifier from the CCA";
+                            msgOut.eSyvonixFieldAPIError = eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                            msgOut.SyvonixFaultInfo = "Received a null user identifier from the CCA";
                         }
                     }
                     else
-                        msgOut.AskiaFaultInfo = string.Format("Failed to obtain the user identifier from the CCA - error code: {0}", ret);
+                        msgOut.SyvonixFaultInfo = string.Format("Failed to obtain the user identifier from the CCA - error code: {0}", ret);
                 else
-                    msgOut.AskiaFaultInfo = "Bad password or user ID";
+                    msgOut.SyvonixFaultInfo = "Bad password or user ID";
 
                 return msgOut;
             }
@@ -220,11 +220,11 @@ namespace Design.SurveyService
                 Debug.WriteLine("LogInByName result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
-                if (error != eAskiaFieldAPIErrors.eERR_INVALID_PASSWORD)
-                    if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error != eSyvonixFieldAPIErrors.eERR_INVALID_PASSWORD)
+                    if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                     {
                         if (token != null)
                         { 
@@ -232,14 +232,14 @@ namespace Design.SurveyService
                         }
                         else
                         {
-                            msgOut.eAskiaFieldAPIError = eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                            msgOut.AskiaFaultInfo = "Received a null user identifier from the CCA";
+                            msgOut.eSyvonixFieldAPIError = eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                            msgOut.SyvonixFaultInfo = "Received a null user identifier from the CCA";
                         }
                     }
                     else
-                        msgOut.AskiaFaultInfo = string.Format("Failed to obtain the user identifier from the CCA - error code: {0}", ret);
+                        msgOut.SyvonixFaultInfo = string.Format("Failed to obtain the user identifier from the CCA - error code: {0}", ret);
                 else
-                    msgOut.AskiaFaultInfo = "Bad password or user ID";
+                    msgOut.SyvonixFaultInfo = "Bad password or user ID";
 
                 return msgOut;
             }
@@ -268,18 +268,18 @@ namespace Design.SurveyService
                 Debug.WriteLine("LogOut result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 {
                     Debug.WriteLine("Logged out from the CCA");
                 }
                 else
                 {
                     Debug.WriteLine("Failed to log out from the CCA - error code: {0}", ret);
-                    msgOut.AskiaFaultInfo = string.Format("Failed to logout from the CCA - error code: {0}", ret);
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to logout from the CCA - error code: {0}", ret);
                 }
 
                 return msgOut;
@@ -311,11 +311,11 @@ namespace Design.SurveyService
                 Debug.WriteLine("GetSurveys result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 {
                     if (surveys != null)
                     {
@@ -339,7 +339,7 @@ namespace Design.SurveyService
                 else
                 {
                     Debug.WriteLine("Failed to retrieve surveys from the CCA - error code: {0}", ret);
-                    msgOut.AskiaFaultInfo = string.Format("Failed to retrieve surveys from the CCA - error code: {0}", ret);
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to retrieve surveys from the CCA - error code: {0}", ret);
                 }
 
                 return msgOut;
@@ -372,11 +372,11 @@ namespace Design.SurveyService
                 Debug.WriteLine("GetSurveyQuestionsAsXML result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 { 
                     if (questions != null)
                         msgOut.XML = ((string)questions);
@@ -384,7 +384,7 @@ namespace Design.SurveyService
                         msgOut.XML = "<Questions />";
                 }
                 else
-                    msgOut.AskiaFaultInfo = string.Format("Failed to obtain the survey questions from the CCA - error code: {0}", ret);
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to obtain the survey questions from the CCA - error code: {0}", ret);
 
                 return msgOut;
             }
@@ -421,14 +421,14 @@ namespace Design.SurveyService
                 Debug.WriteLine("CreateSurvey result for survey '{0}': {1}", newSurvey.lID, ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                     msgOut.SurveyID = newSurvey.lID;
                 else
-                    msgOut.AskiaFaultInfo = string.Format("Failed to create the survey - error code: {0}", ret);
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to create the survey - error code: {0}", ret);
 
                 return msgOut;
             }
@@ -458,12 +458,12 @@ namespace Design.SurveyService
                 Debug.WriteLine("UpdateSurvey result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error != eAskiaFieldAPIErrors.eERR_SUCCESS)
-                    msgOut.AskiaFaultInfo = string.Format("Failed to obtain the survey questions from the CCA - error code: {0}", ret);
+                if (error != eSyvonixFieldAPIErrors.eNO_ERROR)
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to obtain the survey questions from the CCA - error code: {0}", ret);
 
                 return msgOut;
             }
@@ -501,11 +501,11 @@ namespace Design.SurveyService
                 Debug.WriteLine("GetSurveyQuestionsAsXML result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 { 
                     if (questions != null)
                         msgOut.XML = ((string)questions);
@@ -513,7 +513,7 @@ namespace Design.SurveyService
                         msgOut.XML = "<Questions />";
                 }
                 else
-                    msgOut.AskiaFaultInfo = string.Format("Failed to obtain the survey questions from the CCA - error code: {0}", ret);
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to obtain the survey questions from the CCA - error code: {0}", ret);
 
                 return msgOut;
             }
@@ -544,11 +544,11 @@ namespace Design.SurveyService
                 Debug.WriteLine("GetSurveyLocksAsXML result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 { 
                     if (locks != null)
                         msgOut.XML = ((string)locks);
@@ -556,7 +556,7 @@ namespace Design.SurveyService
                         msgOut.XML = "<Lock/>";
                 }
                 else
-                    msgOut.AskiaFaultInfo = string.Format("Failed to obtain the list of locks for the survey from the CCA - error code: {0}", ret);
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to obtain the list of locks for the survey from the CCA - error code: {0}", ret);
 
                 return msgOut;
             }
@@ -586,27 +586,27 @@ namespace Design.SurveyService
                 Debug.WriteLine("LockSubSurvey result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
                 switch (error)
                 {
-                    case eAskiaFieldAPIErrors.eERR_SUCCESS:
+                    case eSyvonixFieldAPIErrors.eNO_ERROR:
                         if (locks != null)
                             msgOut.XML = ((string)locks);
                         else
                             msgOut.XML = "<Locks/>";
                         break;
-                    case eAskiaFieldAPIErrors.eERR_SUBSURVEY_LOCKED:
-                        msgOut.AskiaFaultInfo = string.Format("Failed to lock the question with ID '{0}' in the survey with ID '{1}' - error code: {2}", msg.QuestionID, msg.SurveyID, ret);
+                    case eSyvonixFieldAPIErrors.eERR_SUBSURVEY_LOCKED:
+                        msgOut.SyvonixFaultInfo = string.Format("Failed to lock the question with ID '{0}' in the survey with ID '{1}' - error code: {2}", msg.QuestionID, msg.SurveyID, ret);
                         if (locks != null)
                             msgOut.XML = ((string)locks);
                         else
                             msgOut.XML = "<Locks/>";
                         break;
                     default:
-                        msgOut.AskiaFaultInfo = string.Format("Failed to lock the question with ID '{0}' in the survey with ID '{1}' - error code: {2}", msg.QuestionID, msg.SurveyID, ret);
+                        msgOut.SyvonixFaultInfo = string.Format("Failed to lock the question with ID '{0}' in the survey with ID '{1}' - error code: {2}", msg.QuestionID, msg.SurveyID, ret);
                         break;
                 }
 
@@ -638,12 +638,12 @@ namespace Design.SurveyService
                 Debug.WriteLine("UnlockSubSurvey result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error != eAskiaFieldAPIErrors.eERR_SUCCESS)
-                    msgOut.AskiaFaultInfo = string.Format("Failed to unlock the question with ID '{0}' in the survey with ID '{1}' - error code: {2}", msg.QuestionID, msg.SurveyID, ret);
+                if (error != eSyvonixFieldAPIErrors.eNO_ERROR)
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to unlock the question with ID '{0}' in the survey with ID '{1}' - error code: {2}", msg.QuestionID, msg.SurveyID, ret);
 
                 return msgOut;
             }
@@ -674,11 +674,11 @@ namespace Design.SurveyService
                 Debug.WriteLine("GetAgentFaceSurveys result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 {
                     if (surveys != null)
                     {
@@ -704,7 +704,7 @@ namespace Design.SurveyService
                 else
                 {
                     Debug.WriteLine("Failed to retrieve surveys from the CCA - error code: {0}", ret);
-                    msgOut.AskiaFaultInfo = string.Format("Failed to retrieve surveys from the CCA - error code: {0}", ret);
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to retrieve surveys from the CCA - error code: {0}", ret);
                 }
 
                 return msgOut;
@@ -732,20 +732,20 @@ namespace Design.SurveyService
                 AddFaceInterviewMsgOut msgOut = new AddFaceInterviewMsgOut();
 
                 // Write it to the interview log
-                CheckSaveInterviewToFile(msg.SurveyID, msg.InterviewXML, false);
+                CheckSaveInterviewToFile((int)msg.SurveyID, msg.InterviewXML, false);
 
                 int ret = FieldAPI.AddFaceInterview(msg.Token, msg.SurveyID, msg.InterviewXML);
                 Debug.WriteLine("AddFaceInterview result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                msgOut.eAskiaFieldAPIError = error;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                msgOut.eSyvonixFieldAPIError = error;
 
                 // Set any extra error information
-                if (error != eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error != eSyvonixFieldAPIErrors.eNO_ERROR)
                 {
                     Debug.WriteLine("Failed to Add interview the CCA - error code: {0}", ret);
-                    msgOut.AskiaFaultInfo = string.Format("Failed to Add interview the CCA - error code: {0}", ret);
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to Add interview the CCA - error code: {0}", ret);
                 }
 
                 return msgOut;
@@ -773,9 +773,9 @@ namespace Design.SurveyService
         /// <param name="errorInfo">If an error occurred, extra information about the error will be placed here</param>
         /// <param name="fieldAPIErrorCode">The raw error code from the CCA API</param>
         /// <returns>Returns true if successful, otherwise false</returns>
-        private bool GetSurveyResource(string token, int surveyID, int resourceID,
+        private bool GetSurveyResource(string token, long surveyID, long resourceID,
                                         out int signature, out string resourcePath,
-                                        out eAskiaFieldAPIErrors errorCode, out string errorInfo, out int fieldAPIErrorCode)
+                                        out eSyvonixFieldAPIErrors errorCode, out string errorInfo, out int fieldAPIErrorCode)
         {
             signature = 0;
             resourcePath = System.String.Empty;
@@ -789,11 +789,11 @@ namespace Design.SurveyService
                 fieldAPIErrorCode = FieldAPI.GetSurveyResource(token, surveyID, resourceID, 0, ref signature, ref resource);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), fieldAPIErrorCode) ? (eAskiaFieldAPIErrors)fieldAPIErrorCode : eAskiaFieldAPIErrors.eERR_UNKNOWN;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), fieldAPIErrorCode) ? (eSyvonixFieldAPIErrors)fieldAPIErrorCode : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
                 errorCode = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 {
                     resourcePath = ((string)resource);
                     return true;
@@ -806,7 +806,7 @@ namespace Design.SurveyService
             }
             catch (System.Exception ex)
             {
-                errorCode = eAskiaFieldAPIErrors.eERR_UNKNOWN;
+                errorCode = eSyvonixFieldAPIErrors.eERR_UNKNOWN;
                 errorInfo = ex.ToString();
                 return false;
             }
@@ -824,9 +824,9 @@ namespace Design.SurveyService
         /// <param name="errorInfo">If an error occurred, extra information about the error will be placed here</param>
         /// <param name="fieldAPIErrorCode">The raw error code from the CCA API</param>
         /// <returns>Returns true if successful, otherwise false</returns>
-        private bool GetSurveyResource(string token, int surveyID, int resourceID,
+        private bool GetSurveyResource(string token, long surveyID, long resourceID,
                                         out int signature, out byte[] resourceBytes,
-                                        out eAskiaFieldAPIErrors errorCode, out string errorInfo, out int fieldAPIErrorCode)
+                                        out eSyvonixFieldAPIErrors errorCode, out string errorInfo, out int fieldAPIErrorCode)
         {
             signature = 0;
             resourceBytes = null;
@@ -839,11 +839,11 @@ namespace Design.SurveyService
                 fieldAPIErrorCode = FieldAPI.GetSurveyResource(token, surveyID, resourceID, 1, ref signature, ref resource);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), fieldAPIErrorCode) ? (eAskiaFieldAPIErrors)fieldAPIErrorCode : eAskiaFieldAPIErrors.eERR_UNKNOWN;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), fieldAPIErrorCode) ? (eSyvonixFieldAPIErrors)fieldAPIErrorCode : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
                 errorCode = error;
 
                 // Set any extra error information
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 {
                     resourceBytes = (byte[])resource;
                     return true;
@@ -856,7 +856,7 @@ namespace Design.SurveyService
             }
             catch (System.Exception ex)
             {
-                errorCode = eAskiaFieldAPIErrors.eERR_UNKNOWN;
+                errorCode = eSyvonixFieldAPIErrors.eERR_UNKNOWN;
                 errorInfo = ex.ToString();
                 return false;
             }
@@ -870,7 +870,7 @@ namespace Design.SurveyService
 
                 int signature;
                 string path;
-                eAskiaFieldAPIErrors errorCode;
+                eSyvonixFieldAPIErrors errorCode;
                 string errorInfo;
                 int fieldAPIErrorCode;
 
@@ -887,14 +887,14 @@ namespace Design.SurveyService
                     }
                     else
                     {
-                        msgOut.AskiaFaultInfo = "Obtained the resource from the CCA, but the file is no longer readable.";
-                        msgOut.eAskiaFieldAPIError = eAskiaFieldAPIErrors.eERR_FILE_NOT_EXIST;
+                        msgOut.SyvonixFaultInfo = "Obtained the resource from the CCA, but the file is no longer readable.";
+                        msgOut.eSyvonixFieldAPIError = eSyvonixFieldAPIErrors.eERR_FILE_NOT_EXIST;
                     }
                 }
                 else
                 {
-                    msgOut.eAskiaFieldAPIError = errorCode;
-                    msgOut.AskiaFaultInfo = string.Format("Failed to obtain the resource from the CCA - error code: {0}", fieldAPIErrorCode);
+                    msgOut.eSyvonixFieldAPIError = errorCode;
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to obtain the resource from the CCA - error code: {0}", fieldAPIErrorCode);
                 }
 
                 return msgOut;
@@ -928,7 +928,7 @@ namespace Design.SurveyService
 
                 int signature;
                 string path;
-                eAskiaFieldAPIErrors errorCode;
+                eSyvonixFieldAPIErrors errorCode;
                 string errorInfo;
                 int fieldAPIErrorCode;
 
@@ -943,14 +943,14 @@ namespace Design.SurveyService
                     }
                     else
                     {
-                        msgOut.AskiaFaultInfo = "Obtained the resource from the CCA, but the file is no longer readable.";
-                        msgOut.eAskiaFieldAPIError = eAskiaFieldAPIErrors.eERR_FILE_NOT_EXIST;
+                        msgOut.SyvonixFaultInfo = "Obtained the resource from the CCA, but the file is no longer readable.";
+                        msgOut.eSyvonixFieldAPIError = eSyvonixFieldAPIErrors.eERR_FILE_NOT_EXIST;
                     }
                 }
                 else
                 {
-                    msgOut.eAskiaFieldAPIError = errorCode;
-                    msgOut.AskiaFaultInfo = string.Format("Failed to obtain the resource from the CCA - error code: {0}", fieldAPIErrorCode);
+                    msgOut.eSyvonixFieldAPIError = errorCode;
+                    msgOut.SyvonixFaultInfo = string.Format("Failed to obtain the resource from the CCA - error code: {0}", fieldAPIErrorCode);
                 }
 
                 return msgOut;
@@ -972,7 +972,7 @@ namespace Design.SurveyService
             {
                 int signature;
                 byte[] bytes;
-                eAskiaFieldAPIErrors errorCode;
+                eSyvonixFieldAPIErrors errorCode;
                 string errorInfo;
                 int fieldAPIErrorCode;
 
@@ -1004,7 +1004,7 @@ namespace Design.SurveyService
             {
                 int signature;
                 byte[] bytes;
-                eAskiaFieldAPIErrors errorCode;
+                eSyvonixFieldAPIErrors errorCode;
                 string errorInfo;
                 int fieldAPIErrorCode;
 
@@ -1015,7 +1015,7 @@ namespace Design.SurveyService
                 }
                 else
                 {
-                    if (errorCode == eAskiaFieldAPIErrors.eERR_LOGIN_EXPIRED)
+                    if (errorCode == eSyvonixFieldAPIErrors.eERR_LOGIN_EXPIRED)
                     {
                         WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.Unauthorized;
                         WebOperationContext.Current.OutgoingResponse.StatusDescription = errorInfo;
@@ -1119,9 +1119,9 @@ namespace Design.SurveyService
                 int ret = FieldAPI.GetAgentList(ref agents);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
 
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 {
                     XElement agentsElement = new XElement("Agents");
 
@@ -1260,12 +1260,12 @@ namespace Design.SurveyService
                 Debug.WriteLine("AddFaceInterview result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
                 switch (error)
                 {
-                    case eAskiaFieldAPIErrors.eERR_SUCCESS:
+                    case eSyvonixFieldAPIErrors.eNO_ERROR:
                         return new SurveyServiceResponse<List<string>> { APIResult = APIResult.Succeeded, Message = "Added interview to the CCA." };
-                    case eAskiaFieldAPIErrors.eERR_LOGIN_EXPIRED:
+                    case eSyvonixFieldAPIErrors.eERR_LOGIN_EXPIRED:
                         string msg = string.Format("Failed to Add interview the CCA - error code: {0}", ret);
                         throw new WebFaultException<SurveyServiceResponse<List<string>>>(new SurveyServiceResponse<List<string>> { APIResult = APIResult.Failed, Message = msg }, HttpStatusCode.Unauthorized);
                     default:
@@ -1310,8 +1310,8 @@ namespace Design.SurveyService
                 Debug.WriteLine("AddFaceInterview result: {0}", ret);
 
                 // Set the return code
-                eAskiaFieldAPIErrors error = System.Enum.IsDefined(typeof(eAskiaFieldAPIErrors), ret) ? (eAskiaFieldAPIErrors)ret : eAskiaFieldAPIErrors.eERR_UNKNOWN;
-                if (error == eAskiaFieldAPIErrors.eERR_SUCCESS)
+                eSyvonixFieldAPIErrors error = System.Enum.IsDefined(typeof(eSyvonixFieldAPIErrors), ret) ? (eSyvonixFieldAPIErrors)ret : eSyvonixFieldAPIErrors.eERR_UNKNOWN;
+                if (error == eSyvonixFieldAPIErrors.eNO_ERROR)
                 {
                     return new SurveyServiceResponse<List<string>> { APIResult = APIResult.Succeeded, Message = "Added interview to the CCA." };
                 }
