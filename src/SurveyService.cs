@@ -880,8 +880,8 @@ namespace Design.SurveyService
                     if (File.Exists(path))
                     {
                         // stream the image to the client
-                        var stream = new FileStream(path, FileMode.Open, FileAccess.Read);
-                        var reader = new BinaryReader(stream);
+                        using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
+                        using (var reader = new BinaryReader(stream))
                         msgOut.ResourceByteStream = reader.ReadBytes((int)stream.Length);
                         msgOut.Checksum = signature;
                     }
