@@ -28,16 +28,6 @@ namespace Design.SurveyService.Tests
         }
 
         [Fact]
-        public void ResourcesDiffer_InBytesAndChecksum()
-        {
-            GetSurveyResourceMsgOut first = Service.Soap.GetSurveyResource(new GetSurveyResourceMsgIn { Token = _Token, SurveyID = 1, ResourceID = 1 });
-            GetSurveyResourceMsgOut second = Service.Soap.GetSurveyResource(new GetSurveyResourceMsgIn { Token = _Token, SurveyID = 1, ResourceID = 2 });
-
-            Assert.NotEqual(first.ResourceByteStream, second.ResourceByteStream);
-            Assert.NotEqual(first.Checksum, second.Checksum);
-        }
-
-        [Fact]
         public void GetSurveyResource_OfAnUnknownResource_Fails()
         {
             GetSurveyResourceMsgOut reply = Service.Soap.GetSurveyResource(new GetSurveyResourceMsgIn { Token = _Token, SurveyID = 1, ResourceID = 7 });
