@@ -137,15 +137,9 @@ namespace Interop.SyvonixFieldApi
                 if (question == null)
                     return eERR_UNKNOWN_QUESTION;
 
-                XElement updated;
-                try
-                {
-                    updated = XElement.Parse(xml ?? string.Empty);
-                }
-                catch (XmlException)
-                {
+                XElement updated = Parse(xml);
+                if (updated == null)
                     return eERR_INVALID_XML;
-                }
                 question.ReplaceAll(updated.Attributes(), updated.Nodes());
                 question.SetAttributeValue("ID", questionID);
                 return eNO_ERROR;
@@ -213,15 +207,9 @@ namespace Interop.SyvonixFieldApi
                 if (ret != eNO_ERROR)
                     return ret;
 
-                XElement interview;
-                try
-                {
-                    interview = XElement.Parse(interviewXML ?? string.Empty);
-                }
-                catch (XmlException)
-                {
+                XElement interview = Parse(interviewXML);
+                if (interview == null)
                     return eERR_INVALID_XML;
-                }
                 survey.Add(new XElement("Interview", new XAttribute("AgentID", agentID), interview));
                 return eNO_ERROR;
             }
@@ -311,6 +299,18 @@ namespace Interop.SyvonixFieldApi
         private static string LocksAsXML(XElement survey)
         {
             return new XElement("Locks", new XAttribute("SurveyID", (int)survey.Attribute("ID")), survey.Elements("Lock")).ToString();
+        }
+
+        private static XElement Parse(string xml)
+        {
+            try
+            {
+                return XElement.Parse(xml ?? string.Empty);
+            }
+            catch (XmlException)
+            {
+                return null;
+            }
         }
 
         private static object Unwrap(object value)
