@@ -587,8 +587,8 @@ namespace Design.SurveyService
     public interface IRESTfulSurveyService
     { 
         [OperationContract]
-        [WebInvoke(UriTemplate = "/Upload", Method = "POST", BodyStyle= WebMessageBodyStyle.Bare)]
-        bool Upload(Stream stream);
+        [WebInvoke(UriTemplate = "/Upload?token={token}", Method = "POST", BodyStyle= WebMessageBodyStyle.Bare)]
+        bool Upload(Stream stream, string token);
 
         /// <summary>
         /// With a bare body style, the Stream parameter must be the whole request body and every

@@ -73,9 +73,11 @@ namespace Design.SurveyService
             {
                 if (EventLog.SourceExists(Settings.Default.EventLogSource))
                 {
-                    EventLog el = new EventLog { Source = Settings.Default.EventLogSource };
-                    const int EVENT_ID = 1;
-                    el.WriteEntry(msg, type, EVENT_ID);
+                    using (EventLog el = new EventLog { Source = Settings.Default.EventLogSource })
+                    {
+                        const int EVENT_ID = 1;
+                        el.WriteEntry(msg, type, EVENT_ID);
+                    }
                 }
             }
             catch (Exception)
@@ -1153,10 +1155,16 @@ namespace Design.SurveyService
             }
         }
 
-        public bool Upload(Stream stream)
+        public bool Upload(Stream stream, string token)
         {
             try
             {
+                // Only a logged in agent may write files to the server
+                object surveys = new VariantWrapper(new object());
+                int ret = FieldAPI.GetSurveys(token, ref surveys);
+                if (ret != (int)eSyvonixFieldAPIErrors.eNO_ERROR)
+                    throw new WebFaultException<string>(string.Format("Upload refused - the token was not accepted by the CCA - error code: {0}", ret), HttpStatusCode.Unauthorized);
+
                 return ParseFilesAsync(stream, WebOperationContext.Current.IncomingRequest.ContentType, SaveStreamToFile).Result;
             }
             catch (System.Exception ex)
@@ -1276,7 +1284,7 @@ namespace Design.SurveyService
             }
             catch (System.Exception ex)
             {
-                if (!(ex is WebFaultException))
+                if (!(ex is WebFaultException<SurveyServiceResponse<List<string>>>))
                 {
                     Debug.WriteLine(ex.ToString());
                     WriteToEventLog(string.Format("Exception occurred in {0}:\n{1}",

@@ -50,12 +50,12 @@ namespace System.ServiceModel.Web
 
         public bool HandleError(Exception error)
         {
-            return error is WebFaultException;
+            return error is IWebFault;
         }
 
         public void ProvideFault(Exception error, MessageVersion version, ref Message fault)
         {
-            WebFaultException webFault = error as WebFaultException;
+            IWebFault webFault = error as IWebFault;
             if (webFault == null)
                 return;
 

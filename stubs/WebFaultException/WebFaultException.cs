@@ -1,31 +1,27 @@
-// Stand-in for System.ServiceModel.Web's WebFaultException and WebFaultException<T>, which Mono's runtime assembly lacks.
+// Stand-in for System.ServiceModel.Web's WebFaultException<T>, which Mono's runtime assembly lacks. As in .NET, it
+// derives from FaultException<T>.
 using System.Net;
 
 namespace System.ServiceModel.Web
 {
-    public class WebFaultException : FaultException
+    // What the WebFaultBehavior stand-in reads from the exception
+    internal interface IWebFault
+    {
+        HttpStatusCode StatusCode { get; }
+
+        object DetailObject { get; }
+    }
+
+    public class WebFaultException<T> : FaultException<T>, IWebFault
     {
         public HttpStatusCode StatusCode { get; private set; }
 
-        internal virtual object DetailObject { get { return null; } }
-
-        protected WebFaultException(HttpStatusCode statusCode)
-            : base(statusCode.ToString())
-        {
-            StatusCode = statusCode;
-        }
-    }
-
-    public class WebFaultException<T> : WebFaultException
-    {
-        public T Detail { get; private set; }
-
-        internal override object DetailObject { get { return Detail; } }
+        object IWebFault.DetailObject { get { return Detail; } }
 
         public WebFaultException(T detail, HttpStatusCode statusCode)
-            : base(statusCode)
+            : base(detail, statusCode.ToString())
         {
-            Detail = detail;
+            StatusCode = statusCode;
         }
     }
 }

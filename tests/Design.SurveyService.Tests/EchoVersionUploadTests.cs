@@ -1,6 +1,7 @@
 // Tests of the echo on both web endpoints, the service version, and uploading files.
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using Xunit;
 
@@ -32,11 +33,24 @@ namespace Design.SurveyService.Tests
             foreach (string name in names)
                 content.Add(new StringContent("content of " + name), "file", name);
 
-            HttpResponseMessage response = Service.Http.PostAsync(Service.Svc + "/rest/Upload", content).Result;
+            HttpResponseMessage response = Service.Http.PostAsync(Service.Svc + "/rest/Upload?token=" + Service.Login("jdoe", "secret1"), content).Result;
 
             Assert.Contains(">true<", response.Content.ReadAsStringAsync().Result);
             foreach (string name in names)
                 Assert.Equal("content of " + name, File.ReadAllText(Path.Combine(Service.RunFolder, @"D:\SurveyService\" + name)));
+        }
+
+        [Fact]
+        public void Upload_WithAnEndedToken_IsRefusedAndWritesNothing()
+        {
+            string name = "upload-" + Guid.NewGuid() + ".txt";
+            MultipartFormDataContent content = new MultipartFormDataContent();
+            content.Add(new StringContent("content of " + name), "file", name);
+
+            HttpResponseMessage response = Service.Http.PostAsync(Service.Svc + "/rest/Upload?token=" + Service.EndedToken(), content).Result;
+
+            Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+            Assert.False(File.Exists(Path.Combine(Service.RunFolder, @"D:\SurveyService\" + name)));
         }
     }
 }
