@@ -688,7 +688,7 @@ namespace Design.SurveyService
                         
                         Debug.WriteLine("Retrieved {0} surveys for the agent", tmp.Count());
 
-                        XElement surveys2Xml = new XElement("Surveys");
+                        XElement surveysXml = new XElement("Surveys");
 
                         foreach (Survey survey in (surveys as System.Array))
                         {
@@ -698,9 +698,9 @@ namespace Design.SurveyService
                             elmSurvey.Add(new XElement("Description", survey.strDescription));
                             elmSurvey.Add(new XElement("Revision", survey.datLastRevision));
                             elmSurvey.Add(new XElement("Quota", survey.strQuota));
-                            surveys2Xml.Add(elmSurvey);
+                            surveysXml.Add(elmSurvey);
                         }
-                        msgOut.XML = surveys2Xml.ToString();
+                        msgOut.XML = surveysXml.ToString();
                     }
                 }
                 else
@@ -1278,8 +1278,8 @@ namespace Design.SurveyService
                         throw new WebFaultException<SurveyServiceResponse<List<string>>>(new SurveyServiceResponse<List<string>> { APIResult = APIResult.Failed, Message = msg }, HttpStatusCode.Unauthorized);
                     default:
                         Debug.WriteLine("Failed to Add interview the CCA - error code: {0}", ret);
-                        string msg1 = string.Format("Failed to Add interview the CCA - error code: {0}", ret);
-                        throw new WebFaultException<SurveyServiceResponse<List<string>>>(new SurveyServiceResponse<List<string>> { APIResult = APIResult.Failed, Message = msg1 }, HttpStatusCode.InternalServerError);
+                        string errorMessage = string.Format("Failed to Add interview the CCA - error code: {0}", ret);
+                        throw new WebFaultException<SurveyServiceResponse<List<string>>>(new SurveyServiceResponse<List<string>> { APIResult = APIResult.Failed, Message = errorMessage }, HttpStatusCode.InternalServerError);
                 }
             }
             catch (System.Exception ex)
