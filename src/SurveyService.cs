@@ -321,9 +321,7 @@ namespace Design.SurveyService
                 {
                     if (surveys != null)
                     {
-                        var tmp = from s in surveys as object[] select s;
-                        
-                        Debug.WriteLine("Retrieved {0} surveys for the agent", tmp.Count());
+                        Debug.WriteLine("Retrieved {0} surveys for the agent", (surveys as object[]).Length);
 
                         XElement surveysXml = new XElement("Surveys");
 
@@ -491,9 +489,8 @@ namespace Design.SurveyService
             {
                 GetSurveyQuestionsMsgOut msgOut = new GetSurveyQuestionsMsgOut();
 
-                var t = from s in msg.Shortcuts select s;
-                object[] shortcuts = new object[t.Count()];
-                for (int i = 0; i < t.Count(); i++)
+                object[] shortcuts = new object[msg.Shortcuts.Length];
+                for (int i = 0; i < shortcuts.Length; i++)
                     shortcuts[i] = msg.Shortcuts[i];
 
                 object shortcutsWrapper = new VariantWrapper(shortcuts);
@@ -684,9 +681,7 @@ namespace Design.SurveyService
                 {
                     if (surveys != null)
                     {
-                        var tmp = from s in surveys as object[] select s;
-                        
-                        Debug.WriteLine("Retrieved {0} surveys for the agent", tmp.Count());
+                        Debug.WriteLine("Retrieved {0} surveys for the agent", (surveys as object[]).Length);
 
                         XElement surveysXml = new XElement("Surveys");
 
@@ -1012,8 +1007,7 @@ namespace Design.SurveyService
 
                 if (GetSurveyResource(token, surveyID, resourceID, out signature, out bytes, out errorCode, out errorInfo, out fieldAPIErrorCode))
                 {
-                    var stream = new MemoryStream(bytes);
-                    return stream;
+                    return new MemoryStream(bytes);
                 }
                 else
                 {
@@ -1047,8 +1041,7 @@ namespace Design.SurveyService
                 string resultString = string.Format("You said '{0}'", text);
 
                 WebOperationContext.Current.OutgoingResponse.ContentType = "text/plain";
-                var stream = new MemoryStream(Encoding.UTF8.GetBytes(resultString));
-                return stream;
+                return new MemoryStream(Encoding.UTF8.GetBytes(resultString));
             }
             catch (System.Exception ex)
             {
