@@ -879,7 +879,7 @@ namespace Design.SurveyService
                         // stream the image to the client
                         using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
                         using (var reader = new BinaryReader(stream))
-                        msgOut.ResourceByteStream = reader.ReadBytes((int)stream.Length);
+                            msgOut.ResourceByteStream = reader.ReadBytes((int)stream.Length);
                         msgOut.Checksum = signature;
                     }
                     else
